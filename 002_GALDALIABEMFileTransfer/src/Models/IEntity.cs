@@ -1,0 +1,7 @@
+namespace GALDALIA.BEM.FileTransfer.Models
+{
+    public interface IEntity
+    {
+        Guid ID { get; }
+    }
+}

@@ -1,0 +1,9 @@
+/*
+ * A UI command identified only by an integer type; the hub logs type 5 before broadcasting it.
+ */
+namespace GALDALIA.BEM.FileTransfer.Models;
+
+public class UiAction
+{
+    public int ActionType { get; set; }
+}

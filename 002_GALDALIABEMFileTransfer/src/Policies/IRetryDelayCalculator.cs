@@ -1,0 +1,6 @@
+namespace GALDALIA.BEM.FileTransfer.Policies;
+
+public interface IRetryDelayCalculator
+{
+    TimeSpan Calculate(int attemptNumber);
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace GALDALIA.BEM.FileTransfer.Services;
+
+public interface IChangesTracker
+{
+    Task Scan();
+
+    Task Syncronize();
+}

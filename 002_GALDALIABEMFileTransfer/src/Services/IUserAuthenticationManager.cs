@@ -1,0 +1,6 @@
+namespace GALDALIA.BEM.FileTransfer.Services;
+
+public interface IUserAuthenticationManager
+{
+    string AuthenticatedUser();
+}

@@ -1,0 +1,42 @@
+/*
+ * A SignalR hub that rebroadcasts notices, document transfer items and UI actions to all connected
+ * clients under fixed method names the client must handle. Upload and download each use their own
+ * names.
+ */
+using GALDALIA.BEM.FileTransfer.Models;
+using Microsoft.AspNetCore.SignalR;
+using System;
+
+namespace GALDALIA.BEM.FileTransfer.Services;
+public class MessageHubs : Hub
+{
+    public async Task SendMessage(NotifyMessage message)
+    {
+        await this.Clients.All.SendAsync("ReceiveMessage", message);
+    }
+
+    public async Task SendDownloadMessage(NotifyMessage message)
+    {
+        await this.Clients.All.SendAsync("ReceiveDownloadMessage", message);
+    }
+
+    public async Task SendDocInformation(DocumentTransferUIItem doc)
+    {
+        await this.Clients.All.SendAsync("ReceiveDoc", doc);
+    }
+
+    public async Task SendDownloadDocInformation(DocumentTransferUIItem doc)
+    {
+        await this.Clients.All.SendAsync("ReceiveDownloadDoc", doc);
+    }
+
+    public async Task SendUiAction(UiAction uiAction)
+    {
+        // Action type 5 also writes a console line and is then broadcast like any other action.
+        if(uiAction.ActionType == 5)
+        {
+            Console.WriteLine("Dokemnttien lataus päättynyt!");
+        }
+        await this.Clients.All.SendAsync("UiAction", uiAction);
+    }
+}
