@@ -4,7 +4,6 @@
  */
 using ElectronNET.API.Entities;
 using ElectronNET.API;
-using GALDALIA.OpenCDE.Core.Enums;
 using GALDALIA.OpenCDE.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

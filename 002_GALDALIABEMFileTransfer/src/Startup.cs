@@ -31,7 +31,7 @@ public class Startup
         // rolls daily, limits each file to 1 GiB (1_073_741_824 bytes) and keeps 31 files.
         Log.Logger = new LoggerConfiguration()
         .WriteTo.Console(new ExpressionTemplate("[{@t:dd:MM:yyyy-HH:mm:ss} {@l:u3} {SourceContext}] {@m}\n{@x}"))
-        .WriteTo.File(new ExpressionTemplate("[{@t:dd:MM:yyyy-HH:mm:ss} {@l:u3} {SourceContext}] {@m}\n{@x}"), @"logs\log.txt", restrictedToMinimumLevel: LogEventLevel.Verbose, fileSizeLimitBytes: 1_073_741_824, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31)
+        .WriteTo.File(new ExpressionTemplate("[{@t:dd:MM:yyyy-HH:mm:ss} {@l:u3} {SourceContext}] {@m}\n{@x}"), Path.Combine("logs", "log.txt"), restrictedToMinimumLevel: LogEventLevel.Verbose, fileSizeLimitBytes: 1_073_741_824, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 31)
         .CreateLogger();
     }
 
@@ -149,6 +149,6 @@ public class Startup
 
     private void OnUpdateDownloaded(UpdateInfo updateInfo)
     {
-        Electron.AutoUpdater.QuitAndInstall(forceRunAfter: false, isSilent: false);
+        Electron.AutoUpdater.QuitAndInstall(isForceRunAfter: false, isSilent: false);
     }
 }

@@ -1,3 +1,4 @@
+using GALDALIA.BEM.FileTransfer.Helper;
 using GALDALIA.BEM.FileTransfer.Services;
 using ElectronNET.API;
 using Microsoft.AspNetCore.Mvc;

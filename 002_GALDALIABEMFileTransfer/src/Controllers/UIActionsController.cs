@@ -82,7 +82,7 @@ namespace GALDALIA.BEM.FileTransfer.Controllers
                 if (project is not null)
                 {
 
-                    await _hubs.SendUiAction(new UiAction { ActionType = ActionType.DownloadStarted });
+                    await _hubs.SendUiAction(new UiAction { ActionType = (int)ActionType.DownloadStarted });
                     foreach (var batch in folderIdBatches)
                     {
                         _backgroundWorkerQueue.QueueBackgroundWorkItem(async token =>
@@ -100,7 +100,7 @@ namespace GALDALIA.BEM.FileTransfer.Controllers
                     }
                     _backgroundWorkerQueue.QueueBackgroundWorkItem(async token =>
                     {
-                        await _hubs.SendUiAction(new UiAction { ActionType = ActionType.DownloadStopped });
+                        await _hubs.SendUiAction(new UiAction { ActionType = (int)ActionType.DownloadStopped });
                     });
                 }
             }

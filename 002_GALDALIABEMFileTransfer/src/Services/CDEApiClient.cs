@@ -9,6 +9,7 @@ using LiteDB;
 using Polly;
 using Polly.Retry;
 using GALDALIA.BEM.FileTransfer.Policies;
+using GALDALIA.BEM.FileTransfer.Enums;
 
 namespace GALDALIA.BEM.FileTransfer.Services
 {
@@ -78,7 +79,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
               Name = localDoc.Filename,
               Path = localDoc.UiPath,
               FileSize = info.Length,
-              State = DocTransferState.InProgress,
+              State = (int)DocTransferState.Transferring,
               MessageText = localDoc.UiMessage,
               NewVersion = false
             });
@@ -92,7 +93,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
               ID = localDoc.ID,
               Name = info.Name,
               FileSize = info.Length,
-              State = DocTransferState.OnServer,
+              State = (int)DocTransferState.Finished,
               Path = localDoc.UiPath,
               MessageText = localDoc.UiMessage,
               BemUrl = localDoc.BemUrl,
@@ -325,7 +326,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
           {
             response.EnsureSuccessStatusCode();
 
-            var newFilePath = targetPath + "\\" + filename;
+            var newFilePath = Path.Combine(targetPath, filename);
             _logger.LogInformation(newFilePath);
 
             using (FileStream fs = File.Create(newFilePath))
@@ -358,7 +359,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
         using (var res = await client.GetAsync(redirectedUri,
         HttpCompletionOption.ResponseHeadersRead))
         {
-          string newFilePath = targetPath + "\\" + filename;
+          string newFilePath = Path.Combine(targetPath, filename);
 
           logger.LogInformation("{newFilePath}", newFilePath);
           using (var streamToReadFrom = await res.Content.ReadAsStreamAsync())

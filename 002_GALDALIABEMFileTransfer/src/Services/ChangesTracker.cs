@@ -40,13 +40,13 @@ namespace GALDALIA.BEM.FileTransfer.Services
             _folderCreationResults.Clear();
 
             await _hubs.SendMessage(new NotifyMessage { Text = "Aloitetaan muutoksien tarkastelu." });
-            await _hubs.SendUiAction(new UiAction { ActionType = Enums.UiActionType.ScanFilesStarted });
+            await _hubs.SendUiAction(new UiAction { ActionType = (int)Enums.ActionType.ScanningStarted });
 
             await ScanFoldersForChanges(false);
 
             await _hubs.SendUiAction(new UiAction
             {
-                ActionType = Enums.UiActionType.ScanFilesFinished,
+                ActionType = (int)Enums.ActionType.ScanningStopped,
             });
 
             await _hubs.SendMessage(new NotifyMessage { Text = "Muutoksien tarkastelu päättynyt." });
@@ -58,14 +58,14 @@ namespace GALDALIA.BEM.FileTransfer.Services
             await _hubs.SendMessage(new NotifyMessage { Text = "Aloitetaan muutoksien lähetys." });
             await _hubs.SendUiAction(new UiAction
             {
-                ActionType = Enums.UiActionType.FileSyncronizeStarted
+                ActionType = (int)Enums.ActionType.RunningStarted
             });
 
             await ScanFoldersForChanges(true);
 
             await _hubs.SendUiAction(new UiAction
             {
-                ActionType = Enums.UiActionType.FileSyncronizeFinished
+                ActionType = (int)Enums.ActionType.RunningStopped
             });
             await _hubs.SendMessage(new NotifyMessage { Text = "Muutoksien lähetys päättynyt." });
         }
@@ -216,7 +216,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
                         Name = info.Name,
                         Path = relativeDocPath,
                         FileSize = info.Length,
-                        State = canCreateFolder ? (int)Enums.DocTransferState.NotSend : (int)Enums.DocTransferState.FolderDeleted,
+                        State = canCreateFolder ? (int)Enums.DocTransferState.Pending : (int)Enums.DocTransferState.FolderNotExistInServer,
                         MessageText = message,
                         NewVersion = false
                     });
@@ -288,13 +288,13 @@ namespace GALDALIA.BEM.FileTransfer.Services
                 if (!folder.CanWrite)
                 {
                     canSend = false;
-                    state = (int)Enums.DocTransferState.NoRightsForFolder;
+                    state = (int)Enums.DocTransferState.NoRights;
                     message = "Ei kirjoitusoikeutta kansioon, dokumenttia ei siirretä.";
                 }
                 if (info.Length > project.MaxFileSize)
                 {
                     canSend = false;
-                    state = (int)Enums.DocTransferState.FileSizeOverLimit;
+                    state = (int)Enums.DocTransferState.MaxFileSizeExceed;
                     message = "Dokumentin koko ylittää maksimikoon.";
                 }
 
@@ -368,13 +368,13 @@ namespace GALDALIA.BEM.FileTransfer.Services
                 if (existsInServer.FolderDeleted)
                 {
                     canSend = false;
-                    state = (int)Enums.DocTransferState.FolderDeleted;
+                    state = (int)Enums.DocTransferState.FolderNotExistInServer;
                     message = "Kansio on poistettu palvelimelta, dokumenttia ei siirretä";
                 }
                 if (existsInServer.VersionAlreadyInServer)
                 {
                     canSend = false;
-                    state = (int)Enums.DocTransferState.AlreadyInServer;
+                    state = (int)Enums.DocTransferState.AllReadySent;
                     message = "Sama dokumentti on jo serverillä";
                     if (localDoc.BemUrl == null && existsInServer.Url != null)
                     {
@@ -384,7 +384,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
                 if (existsInServer.Deleted)
                 {
                     canSend = false;
-                    state = (int)Enums.DocTransferState.DeletedFromServer;
+                    state = (int)Enums.DocTransferState.DeletedOnServer;
                     message = "Dokumentti on poistettu serveriltä";
                     localDoc.DeletedFromServer = true;
                 }

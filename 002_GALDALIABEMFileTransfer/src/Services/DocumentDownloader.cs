@@ -64,7 +64,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
 					_logger.LogWarning("Dokumentin nimi ei ole kelvollinen tiedostonimi kansiossa: " + docInfo.LatestVersion.FileDescription.Name);
 					continue;
 				}
-				var fullPath = folder.Path + "\\" + docInfo.LatestVersion.FileDescription.Name;
+				var fullPath = Path.Combine(folder.Path, docInfo.LatestVersion.FileDescription.Name);
 				if (!File.Exists(fullPath))
 				{
 					var localDoc = CreateLocalDoc(docInfo, fullPath);					

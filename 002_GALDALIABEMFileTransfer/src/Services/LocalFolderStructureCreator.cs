@@ -1,5 +1,5 @@
 /*
- * Builds a project's folder tree on disk under rootFolder\projectName from a flat server folder
+ * Builds a project's folder tree on disk under rootFolder/projectName from a flat server folder
  * list, and records each folder, the project and the working settings in the embedded store.
  * Folders marked as document-management modules form the top level. The root folders of each
  * module are matched by module ID, and their descendants are found by recursing on ParentId. Each
@@ -30,9 +30,9 @@ public class LocalFolderStructureCreator : ILocalFolderStructureCreator
     
     public SettingsModel CreateFolderStructure(string rootFolder, string projectId, string projectName, long maxFileSize, List<FolderModel> folders)
     {
-        // Backslash separators make these Windows paths: rootFolder C:\Docs with projectName Site
-        // gives C:\Docs\Site.
-        string rootPath = $"{rootFolder}\\{projectName}";
+        // Path.Combine joins with the platform's separator: rootFolder C:\Docs with projectName
+        // Site gives C:\Docs\Site on Windows.
+        string rootPath = Path.Combine(rootFolder, projectName);
         var docManModule = folders.Where(x => x.IsDocManModule);
         // A project with no module folder fails here, before any directory or record is written.
         if(!docManModule.Any())
@@ -48,7 +48,7 @@ public class LocalFolderStructureCreator : ILocalFolderStructureCreator
 
         foreach (var projectRootFolder in docManModule)
         {
-            string path = $"{rootPath}\\{projectRootFolder.Name}";
+            string path = Path.Combine(rootPath, projectRootFolder.Name);
             EnsureWithinParent(rootPath, path);
             var container = CreateDirectory(projectRootFolder, path, projectId);
             _logger.LogInformation("luodaan kansio {p1}", path);
@@ -74,7 +74,7 @@ public class LocalFolderStructureCreator : ILocalFolderStructureCreator
     {
         foreach (var folder in foldersToCreate)
         {
-            var path = $"{parentPath}\\{folder.Name}";
+            var path = Path.Combine(parentPath, folder.Name);
             EnsureWithinParent(parentPath, path);
             var container = CreateDirectory(folder, path, projectId, parentId);
             // Children are matched on the server FolderId, while the local Guid of the new folder

@@ -1,5 +1,5 @@
 /*
- * A SignalR hub that rebroadcasts notices, document transfer items and UI actions to all connected
+ * A SignalR hub that, through the hub context, rebroadcasts notices, document transfer items and UI actions to all connected
  * clients under fixed method names the client must handle. Upload and download each use their own
  * names.
  */
@@ -10,24 +10,31 @@ using System;
 namespace GALDALIA.BEM.FileTransfer.Services;
 public class MessageHubs : Hub
 {
+    private readonly IHubContext<MessageHubs> _hubContext;
+
+    public MessageHubs(IHubContext<MessageHubs> hubContext)
+    {
+        _hubContext = hubContext;
+    }
+
     public async Task SendMessage(NotifyMessage message)
     {
-        await this.Clients.All.SendAsync("ReceiveMessage", message);
+        await _hubContext.Clients.All.SendAsync("ReceiveMessage", message);
     }
 
     public async Task SendDownloadMessage(NotifyMessage message)
     {
-        await this.Clients.All.SendAsync("ReceiveDownloadMessage", message);
+        await _hubContext.Clients.All.SendAsync("ReceiveDownloadMessage", message);
     }
 
     public async Task SendDocInformation(DocumentTransferUIItem doc)
     {
-        await this.Clients.All.SendAsync("ReceiveDoc", doc);
+        await _hubContext.Clients.All.SendAsync("ReceiveDoc", doc);
     }
 
     public async Task SendDownloadDocInformation(DocumentTransferUIItem doc)
     {
-        await this.Clients.All.SendAsync("ReceiveDownloadDoc", doc);
+        await _hubContext.Clients.All.SendAsync("ReceiveDownloadDoc", doc);
     }
 
     public async Task SendUiAction(UiAction uiAction)
@@ -37,6 +44,6 @@ public class MessageHubs : Hub
         {
             Console.WriteLine("Dokemnttien lataus päättynyt!");
         }
-        await this.Clients.All.SendAsync("UiAction", uiAction);
+        await _hubContext.Clients.All.SendAsync("UiAction", uiAction);
     }
 }
