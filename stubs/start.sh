@@ -4,7 +4,7 @@
 # foreground and stops the server when the host ends. The stand-in xdg-open is first on PATH.
 set -e
 cd "$(dirname "$0")/.."
-dotnet build GALDALIA.sln
+dotnet build GALDALIA.sln < /dev/null
 [ -d stubs/electron-host/node_modules ] || (cd stubs/electron-host && npm ci --no-audit --no-fund)
 export PATH="$PWD/stubs/xdg-open:$PATH"
 dotnet stubs/cde-server/bin/Debug/net10.0/GALDALIA.CdeServer.Stub.dll &
