@@ -1,7 +1,8 @@
 /*
- * A SignalR hub that, through the hub context, rebroadcasts notices, document transfer items and UI actions to all connected
+ * A SignalR hub that rebroadcasts notices, document transfer items and UI actions to all connected
  * clients under fixed method names the client must handle. Upload and download each use their own
- * names.
+ * names. It sends through the hub context, so the singleton that the services call reaches the
+ * clients as well as a hub instance made for a client's call.
  */
 using GALDALIA.BEM.FileTransfer.Models;
 using Microsoft.AspNetCore.SignalR;
