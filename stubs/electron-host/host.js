@@ -61,7 +61,6 @@ let cacheCleared = null;
 function stopProgram(code) {
   if (program && program.exitCode === null) program.kill('SIGTERM');
   setTimeout(() => process.exit(code), program ? 30000 : 0).unref();
-  if (program) program.on('exit', () => process.exit(code));
 }
 
 io.on('connection', (socket) => {

@@ -44,7 +44,6 @@ public sealed class AppFixture : IAsyncLifetime
                 ["AppSettings:LoginUrl"] = ServerUrl + "/connect/authorize?client_id=%3Ctest-client-id%3E&redirect_uri=" +
                     "http%3A%2F%2Flocalhost%2Factions%2Flogin%2Fcallback&response_type=code&scope=openid&state=s1"
             })));
-        Factory.CreateClient().Dispose();
     }
 
     public async Task DisposeAsync()
