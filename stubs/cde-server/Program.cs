@@ -33,6 +33,7 @@ public class StubDocument
     public long Id { get; set; }
     public string FolderId { get; set; } = "";
     public string Name { get; set; } = "";
+    public string? Title { get; set; }
     public bool Deleted { get; set; }
     public List<StubVersion> Versions { get; set; } = new();
 }
@@ -87,6 +88,7 @@ public class CdeStore
                     Id = d.GetProperty("Id").GetInt64(),
                     FolderId = d.GetProperty("FolderId").GetString()!,
                     Name = d.GetProperty("Name").GetString()!,
+                    Title = d.TryGetProperty("Title", out var title) ? title.GetString() : null,
                     Deleted = d.TryGetProperty("Deleted", out var deleted) && deleted.GetBoolean(),
                     Versions = d.GetProperty("Versions").EnumerateArray()
                         .Select(v => new StubVersion { Content = Encoding.UTF8.GetBytes(v.GetString()!) }).ToList()
@@ -264,7 +266,7 @@ public static class StubServer
                     {
                         DocId = doc.Id,
                         Name = doc.Name,
-                        Title = doc.Name,
+                        Title = doc.Title ?? doc.Name,
                         VersionAlreadyInServer = doc.Versions.Any(v => v.Key == model.Key),
                         Url = PageUrl(request, doc.Id),
                         Deleted = doc.Deleted,
@@ -285,7 +287,7 @@ public static class StubServer
                     DocumentVersionDownload = new LinkData { Url = $"{BaseUrl(request)}{api}/documents/{doc.Id}/versions/{index}/download" },
                     DocumentDetails = new LinkData { Url = PageUrl(request, doc.Id) }
                 },
-                Title = doc.Name,
+                Title = doc.Title ?? doc.Name,
                 FileDescription = new FileDescription { Name = doc.Name, SizeInBytes = version.Content.Length },
                 DocumentId = doc.Id.ToString(),
                 VersionNumber = (index + 1).ToString(),
@@ -338,7 +340,7 @@ public static class StubServer
                         return Results.BadRequest($"Dokumenttia {file.DocumentId} ei ole");
                     }
                     string uploadId = Guid.NewGuid().ToString("N");
-                    int parts = (file.SizeInBytes + partSize - 1) / partSize;
+                    int parts = (int)((file.SizeInBytes + partSize - 1) / partSize);
                     store.Uploads[uploadId] = new Upload
                     {
                         Project = project,

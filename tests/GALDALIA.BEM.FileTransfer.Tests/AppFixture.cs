@@ -2,12 +2,15 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using GALDALIA.BEM.FileTransfer;
 using GALDALIA.BEM.FileTransfer.Models;
+using GALDALIA.BEM.FileTransfer.Policies;
 using GALDALIA.BEM.FileTransfer.Services;
 using GALDALIA.CdeServer.Stub;
 using GALDALIA.OpenCDE.Core.Models.FileTransfer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,7 +21,7 @@ namespace GALDALIA.BEM.FileTransfer.Tests;
 /// <summary>
 /// The program as Program and Startup join it, pointed at the stand-in server, which runs on a free
 /// loopback port. AppData.db lies in the test's working folder, so every test that uses it is in
-/// the "app" collection and none runs against another.
+/// the "app" collection and none runs against another. The program's retries wait no time here.
 /// </summary>
 public sealed class AppFixture : IAsyncLifetime
 {
@@ -30,12 +33,21 @@ public sealed class AppFixture : IAsyncLifetime
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "bemft-" + Guid.NewGuid().ToString("N"));
     public string ProjectRoot => Path.Combine(Root, "P-001 Työmaa Keskusta");
 
+    /// <summary>When set, the server answers 503 to every request for which it gives true.</summary>
+    public Func<HttpRequest, Task<bool>>? Refuse { get; set; }
+
     public async Task InitializeAsync()
     {
         Server = StubServer.Build(new[] { "--urls=http://127.0.0.1:0" });
+        Server.Use(async (context, next) =>
+        {
+            if (Refuse != null && await Refuse(context.Request)) context.Response.StatusCode = 503;
+            else await next();
+        });
         await Server.StartAsync();
         ServerUrl = Server.Urls.First();
-        Factory = new WebApplicationFactory<Startup>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+        Factory = new WebApplicationFactory<Startup>().WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddSingleton<IRetryDelayCalculator>(new NoRetryDelay())).ConfigureAppConfiguration((_, c) =>
             c.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["AppSettings:CdeApi"] = ServerUrl,
@@ -58,6 +70,7 @@ public sealed class AppFixture : IAsyncLifetime
     /// <summary>Empties the program's database, the local folders and the server's data.</summary>
     public void Reset()
     {
+        Refuse = null;
         Db.EmptyDatabase();
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
         Directory.CreateDirectory(Root);
@@ -112,6 +125,11 @@ public sealed class AppFixture : IAsyncLifetime
     }
 
     public record LoginUrl(string Url);
+
+    private sealed class NoRetryDelay : IRetryDelayCalculator
+    {
+        public TimeSpan Calculate(int attemptNumber) => TimeSpan.Zero;
+    }
 }
 
 /// <summary>Keeps everything the hub sends to one connected client.</summary>

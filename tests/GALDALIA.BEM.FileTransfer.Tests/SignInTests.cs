@@ -47,12 +47,16 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task TokenExpiringWithinAMinute_IsRefreshedAndTheNewPairStored()
+    public async Task TokenExpiringWithinAMinute_IsRefreshedAndTheNewPairStored_AFailedRefreshKeepsTheOld()
     {
         await _app.SignInAsync();
         var old = _app.Db.Read<ClientSecret>().ToList().Single();
         old.Expires = DateTime.Now.AddSeconds(30);
         _app.Db.Save(old);
+        _app.Refuse = r => Task.FromResult(r.Path == "/connect/token");
+        await _app.Client().GetAsync("/actions/cde/userprojects");
+        Assert.Equal(old.RefreshToken, _app.Db.Read<ClientSecret>().ToList().Single().RefreshToken);
+        _app.Refuse = null;
 
         var response = await _app.Client().GetAsync("/actions/cde/userprojects");
 

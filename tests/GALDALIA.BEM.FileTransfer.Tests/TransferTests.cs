@@ -5,6 +5,8 @@ using GALDALIA.BEM.FileTransfer.Helper;
 using GALDALIA.BEM.FileTransfer.Models;
 using GALDALIA.BEM.FileTransfer.Services;
 using GALDALIA.OpenCDE.Core.Models.FileTransfer;
+using GALDALIA.OpenCDEApi.Core.Models.FileTransfer;
+using Microsoft.AspNetCore.Http;
 using GALDALIA.CdeServer.Stub;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -23,7 +25,7 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task CreateStructure_BuildsTheFoldersAndStoresTheProject_ClearSettingsForgetsIt()
+    public async Task CreateStructure_BuildsTheFoldersAndStoresTheProject_ARerunHangsNewFoldersOnTheStoredOnes_ClearSettingsForgetsIt()
     {
         await _app.CreateProjectAsync();
 
@@ -38,6 +40,14 @@ public class TransferTests
         Assert.Equal(folders[1].ID, folders[2].ParentId);
         Assert.Null(folders[0].ParentId);
         Assert.False(folders[5].CanRead);
+
+        lock (_app.Store) _app.Store.Projects[0].Folders.Add(new StubFolder
+        {
+            FolderId = "14", Name = "Leikkaukset", ParentId = "11", DocManModuleId = "m1", CanRead = true, CanWrite = true, Order = 9
+        });
+        await _app.CreateProjectAsync();
+        var stored = _app.Db.Read<LocalFolder>().ToList();
+        Assert.Equal(stored.Single(f => f.ServerId == "11").ID, stored.Single(f => f.ServerId == "14").ParentId);
 
         await client.GetAsync("/actions/uiactions/clearsettings");
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/actions/uiactions/settings")).StatusCode);
@@ -104,6 +114,22 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task AScanThatFails_LeavesTheQueueServingTheNextOne()
+    {
+        await _app.CreateProjectAsync();
+        _app.Write("Suunnitelmat/Arkkitehti/uusi.txt", "Uusi tiedosto\n");
+        var refused = 0;
+        _app.Refuse = r => Task.FromResult(r.Path.Value!.EndsWith("checkfileexistense") && ++refused <= 4);
+        await using var hub = await _app.ConnectHubAsync();
+
+        await _app.Client().GetAsync("/actions/uiactions/scanchanges");
+        await _app.Client().GetAsync("/actions/uiactions/scanchanges");
+
+        await hub.WaitForActionAsync((int)ActionType.ScanningStopped);
+        Assert.Equal((int)DocTransferState.Pending, hub.LastRows()["uusi.txt"].State);
+    }
+
+    [Fact]
     public async Task Synchronize_UploadsSendableFilesInParts_AndMakesNewFoldersOnTheServer()
     {
         await _app.CreateProjectAsync();
@@ -148,6 +174,55 @@ public class TransferTests
     }
 
     [Fact]
+    public async Task Synchronize_AFailedUploadIsMarkedAsAnError_AndTheOthersAreSent()
+    {
+        await _app.CreateProjectAsync();
+        _app.Write("Suunnitelmat/Arkkitehti/uusi.txt", "Uusi tiedosto\n");
+        _app.Write("Suunnitelmat/Arkkitehti/toinen.txt", "Toinen uusi tiedosto\n");
+        string? failing = null;
+        _app.Refuse = r =>
+        {
+            var upload = r.Path.Value!.Split("/uploads/") is [_, var rest] ? rest.Split('/')[0] : null;
+            failing ??= upload;
+            return Task.FromResult(upload != null && upload == failing);
+        };
+        await using var hub = await _app.ConnectHubAsync();
+
+        await _app.Client().GetAsync("/actions/uiactions/syncronize");
+
+        await hub.WaitForActionAsync((int)ActionType.RunningStopped);
+        var rows = hub.LastRows();
+        var failed = rows.Values.Single(r => r.State == (int)DocTransferState.Error);
+        var sent = rows.Values.Single(r => r.State == (int)DocTransferState.Finished);
+        Assert.Equal(new[] { sent.Name }, _app.Store.Projects[0].Documents.Where(d => d.Id > 5006).Select(d => d.Name));
+        Assert.False(_app.Db.Read<LocalDoc>().ToList().Single(d => d.ID == failed.ID).Sent);
+    }
+
+    [Fact]
+    public async Task Synchronize_AnnouncesTheFullSizeOfAFileOfTwoGigabytes()
+    {
+        lock (_app.Store) _app.Store.Projects[0].FileMaxSize = 4L << 30;
+        await _app.CreateProjectAsync();
+        using (var file = File.OpenWrite(_app.Write("Suunnitelmat/Arkkitehti/malli.ifc", "")))
+        {
+            file.SetLength(2L << 30);
+        }
+        var announced = new List<long>();
+        _app.Refuse = async r =>
+        {
+            if (!r.Path.Value!.EndsWith("fileuploadinit")) return false;
+            announced.AddRange((await r.ReadFromJsonAsync<List<UploadStartModel>>())!.Select(m => m.SizeInBytes));
+            return true;
+        };
+        await using var hub = await _app.ConnectHubAsync();
+
+        await _app.Client().GetAsync("/actions/uiactions/syncronize");
+
+        await hub.WaitForActionAsync((int)ActionType.RunningStopped);
+        Assert.Equal(2L << 30, announced.First());
+    }
+
+    [Fact]
     public async Task Download_WritesMissingAndNewerDocuments_AndLeavesLocalOnesAsTheyAre()
     {
         await _app.CreateProjectAsync();
@@ -169,6 +244,7 @@ public class TransferTests
         await hub.WaitForActionAsync((int)ActionType.DownloadStopped);
         Assert.Equal((int)ActionType.DownloadStarted, hub.Actions.First());
         Assert.Equal("Pohjapiirustus, versio 2, muutettu\n", File.ReadAllText(outdated));
+        Assert.Equal(new[] { outdated }, Directory.GetFiles(Path.GetDirectoryName(outdated)!));
         Assert.Equal("Oma muutos, eri kokoinen tiedosto\n", File.ReadAllText(changed));
         Assert.Equal("Kuormituslaskelma X\n", File.ReadAllText(sameSize));
         Assert.Equal("Pöytäkirja 1/2026\n", File.ReadAllText(Path.Combine(_app.ProjectRoot, "Urakka", "Kokoukset", "2026", "poytakirja.txt")));

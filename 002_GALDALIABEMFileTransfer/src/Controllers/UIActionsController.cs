@@ -78,7 +78,7 @@ namespace GALDALIA.BEM.FileTransfer.Controllers
             var setting = _embeddedDb.Read<Settings>().FirstOrDefault();
             if (setting != null)
             {
-                var project = _embeddedDb.Read<LocalProject>().Where(_ => _.ServerId == setting.WorkingProjectId);
+                var project = _embeddedDb.Read<LocalProject>().Where(_ => _.ServerId == setting.WorkingProjectId).FirstOrDefault();
                 if (project is not null)
                 {
 

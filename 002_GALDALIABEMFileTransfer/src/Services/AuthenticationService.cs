@@ -125,7 +125,8 @@ public class AuthenticationService : IAuthenticationService
             RefreshToken = refreshToken
         }); ;
 
-        if (result != null)
+        // A failed refresh keeps the stored record, so its refresh token can be tried again.
+        if (result != null && !result.IsError)
         {
             // The new record is built from the response's access token, rotated refresh token,
             // token type and expires_in seconds.

@@ -84,9 +84,28 @@ namespace GALDALIA.BEM.FileTransfer.Services
               NewVersion = false
             });
 
-            await SendChunksAsync(localDoc, doc);
+            DocumentVersion docVersion;
+            try
+            {
+              await SendChunksAsync(localDoc, doc);
 
-            var docVersion = await Finalize(doc.UploadCompletion.Url);
+              docVersion = await Finalize(doc.UploadCompletion.Url);
+            }
+            catch (Exception e)
+            {
+              _logger.LogError(e, e.Message);
+              await _hubs.SendDocInformation(new DocumentTransferUIItem()
+              {
+                ID = localDoc.ID,
+                Name = info.Name,
+                FileSize = info.Length,
+                State = (int)DocTransferState.Error,
+                Path = localDoc.UiPath,
+                MessageText = "Tiedoston lähetys epäonnistui.",
+                NewVersion = false
+              });
+              continue;
+            }
 
             await _hubs.SendDocInformation(new DocumentTransferUIItem()
             {
@@ -158,7 +177,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
         var model = new UploadStartModel
         {
           FileName = info.Name,
-          SizeInBytes = (int)info.Length,
+          SizeInBytes = info.Length,
           SessionFileId = doc.ID.ToString(),
           DocumentId = doc.ServerId?.ToString()
         };
@@ -314,7 +333,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
         await _retryPolicy.ExecuteAsync(async () =>
         {
           var message = await _apiClient.GetRequestMessage(url, true);
-          var response = await client.SendAsync(message,
+          using var response = await client.SendAsync(message,
             HttpCompletionOption.ResponseHeadersRead);
 
           if (response.StatusCode == HttpStatusCode.Found)
@@ -359,6 +378,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
         using (var res = await client.GetAsync(redirectedUri,
         HttpCompletionOption.ResponseHeadersRead))
         {
+          res.EnsureSuccessStatusCode();
           string newFilePath = Path.Combine(targetPath, filename);
 
           logger.LogInformation("{newFilePath}", newFilePath);

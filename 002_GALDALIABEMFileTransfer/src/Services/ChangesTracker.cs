@@ -233,7 +233,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
                     var localFolder = _localFolderStructureCreator.CreateDirectory(bemFolder, dInfo.FullName, project.ServerId, localParentFolder.ID);
                     await _hubs.SendMessage(new NotifyMessage { Text = "Luotu kansio: '" + bemFolder.Name + "' palvelimelle." });
 
-                    await HandleFiles(true, settings, project, docCount, localFolder);
+                    docCount = await HandleFiles(true, settings, project, docCount, localFolder);
                 }
 
             }

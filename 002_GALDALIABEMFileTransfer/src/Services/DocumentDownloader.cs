@@ -120,9 +120,9 @@ namespace GALDALIA.BEM.FileTransfer.Services
                     {
 						if (localDoc.Key != null && docInfo.AllVersionsKeys.Any(e => e.Equals(localDoc.Key))) 
 						{
-							if (!IsInsideFolder(folder.Path, docInfo.LatestVersion.Title))
+							if (!IsInsideFolder(folder.Path, docInfo.LatestVersion.FileDescription.Name))
 							{
-								_logger.LogWarning("Dokumentin nimi ei ole kelvollinen tiedostonimi kansiossa: " + docInfo.LatestVersion.Title);
+								_logger.LogWarning("Dokumentin nimi ei ole kelvollinen tiedostonimi kansiossa: " + docInfo.LatestVersion.FileDescription.Name);
 								continue;
 							}
 							await SendUiMessage(
@@ -138,7 +138,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
 							await _cdeApiClient.DownloadDocument(
 								docInfo.LatestVersion.Links.DocumentVersionDownload.Url,
 								folder.Path,
-								docInfo.LatestVersion.Title);
+								docInfo.LatestVersion.FileDescription.Name);
 
 							await SendUiMessage(
 								localDoc,

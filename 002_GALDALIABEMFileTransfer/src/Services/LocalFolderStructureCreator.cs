@@ -98,13 +98,13 @@ public class LocalFolderStructureCreator : ILocalFolderStructureCreator
         }
         var container = new LocalFolder(folder.Name, path, folder.FolderId, folder.CanWrite, folder.CanRead, projectId, parentId, folder.Order);
         // A stored record with the same path is left in place, so reruns add no duplicate; the
-        // caller always gets the newly built object.
+        // caller then gets that stored record, whose ID the folder's children take as parent.
         var containerInDb = _embeddedDb.Read<LocalFolder>().Where(_ => _.Path.Equals(path)).FirstOrDefault();
         if (containerInDb == null)
         {
             _embeddedDb.Save(container);
         }
-        return container;
+        return containerInDb ?? container;
     }
 
     private static void EnsureWithinParent(string parentPath, string path)

@@ -18,6 +18,6 @@ namespace GALDALIA.OpenCDEApi.Core.Models
         /// For updated documents it may point to null however, for other document versions it is suggested to return back a link to a previous version (useful for sorting the versions in chronological order).
         /// </summary>
         [JsonPropertyName("document_reference")]
-        public DocumentVersion DocumentReference { get; set; }
+        public LinkData DocumentReference { get; set; }
     }
 }

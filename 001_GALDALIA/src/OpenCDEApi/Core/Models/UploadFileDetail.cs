@@ -12,7 +12,7 @@ namespace GALDALIA.OpenCDEApi.Core.Models
         /// Size of the file that needs to be uploaded. This value also indicates the number of chunks that needs to be sent to the server.
         /// </summary>
         [Required] [JsonPropertyName("size_in_bytes")]
-        public int SizeInBytes { get; set; }
+        public long SizeInBytes { get; set; }
 
         /// <summary>
         /// File ID that has been echoed back from the request.

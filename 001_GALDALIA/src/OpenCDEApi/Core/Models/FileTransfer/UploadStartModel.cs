@@ -12,7 +12,7 @@ namespace GALDALIA.OpenCDEApi.Core.Models.FileTransfer
         /// </summary>
         [JsonPropertyName("size_in_bytes")]
         [Required]
-        public int SizeInBytes { get; set; }
+        public long SizeInBytes { get; set; }
 
         /// <summary>
         /// Id of the folder where the document will be uploaded.
