@@ -120,11 +120,6 @@ namespace GALDALIA.BEM.FileTransfer.Services
                     {
 						if (localDoc.Key != null && docInfo.AllVersionsKeys.Any(e => e.Equals(localDoc.Key))) 
 						{
-							if (!IsInsideFolder(folder.Path, docInfo.LatestVersion.FileDescription.Name))
-							{
-								_logger.LogWarning("Dokumentin nimi ei ole kelvollinen tiedostonimi kansiossa: " + docInfo.LatestVersion.FileDescription.Name);
-								continue;
-							}
 							await SendUiMessage(
 								localDoc,
 								folder.Path,
