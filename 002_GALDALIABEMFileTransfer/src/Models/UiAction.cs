@@ -1,5 +1,6 @@
 /*
- * A UI command identified only by an integer type; the hub logs type 5 before broadcasting it.
+ * A UI command identified only by an integer type; the hub logs DownloadStopped before
+ * broadcasting it.
  */
 namespace GALDALIA.BEM.FileTransfer.Models;
 

@@ -4,6 +4,7 @@
  * names. It sends through the hub context, so the singleton that the services call reaches the
  * clients as well as a hub instance made for a client's call.
  */
+using GALDALIA.BEM.FileTransfer.Enums;
 using GALDALIA.BEM.FileTransfer.Models;
 using Microsoft.AspNetCore.SignalR;
 using System;
@@ -40,8 +41,8 @@ public class MessageHubs : Hub
 
     public async Task SendUiAction(UiAction uiAction)
     {
-        // Action type 5 also writes a console line and is then broadcast like any other action.
-        if(uiAction.ActionType == 5)
+        // DownloadStopped also writes a console line and is then broadcast like any other action.
+        if(uiAction.ActionType == (int)ActionType.DownloadStopped)
         {
             Console.WriteLine("Dokemnttien lataus päättynyt!");
         }
