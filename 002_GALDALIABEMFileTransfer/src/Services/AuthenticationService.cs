@@ -66,14 +66,14 @@ public class AuthenticationService : IAuthenticationService
 
         if (response.IsSuccessStatusCode)
         {
-            ClientSecret? clientSecret1 = await response.Content.ReadFromJsonAsync<ClientSecret>();
-            if (clientSecret1 != null)
+            ClientSecret? secret = await response.Content.ReadFromJsonAsync<ClientSecret>();
+            if (secret != null)
             {
-                clientSecret1.ID = Guid.NewGuid();//LiteDb want's every item in list to ba a unique ID, so we just initialize it
+                secret.ID = Guid.NewGuid();//LiteDb want's every item in list to ba a unique ID, so we just initialize it
                 // Clearing the collection before saving keeps a single stored secret, which
                 // FindSecret relies on when it takes the first entry.
                 _embeddedDb.DeleteCollectionContents<ClientSecret>();
-                _embeddedDb.Save(clientSecret1);
+                _embeddedDb.Save(secret);
             }
         }
         else
@@ -130,12 +130,12 @@ public class AuthenticationService : IAuthenticationService
         {
             // The new record is built from the response's access token, rotated refresh token,
             // token type and expires_in seconds.
-            ClientSecret clientSecret1 = new(result.AccessToken, result.RefreshToken, result.TokenType, result.ExpiresIn);
+            ClientSecret secret = new(result.AccessToken, result.RefreshToken, result.TokenType, result.ExpiresIn);
 
             _embeddedDb.DeleteCollectionContents<ClientSecret>();
-            _embeddedDb.Save(clientSecret1);
+            _embeddedDb.Save(secret);
 
-            return clientSecret1.AccessToken;
+            return secret.AccessToken;
         }
         return string.Empty;
     }

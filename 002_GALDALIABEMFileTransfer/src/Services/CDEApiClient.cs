@@ -57,7 +57,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
         _logger.LogInformation("Start upload!");
         if (await StartUpload(localDocs) is DocumentsToUpload uploadables)
         {
-          _logger.LogInformation("Dokumentteja: {p1}", uploadables.Documents.Count);
+          _logger.LogInformation("Dokumentteja: {count}", uploadables.Documents.Count);
 
           foreach (var doc in uploadables.Documents)
           {
@@ -66,7 +66,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
 
             var info = new FileInfo(localDoc.FullPath);
 
-            _logger.LogInformation("Instruction for file: {p1}", doc.SessionFileId);
+            _logger.LogInformation("Instruction for file: {sessionFileId}", doc.SessionFileId);
 
             await _hubs.SendMessage(new NotifyMessage()
             {
@@ -187,7 +187,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
           var folderId = ResolveFolder(info.DirectoryName);
           if (folderId == null)
           {
-            _logger.LogInformation("Cannot resolve folderId for {p1}", info.Name);
+            _logger.LogInformation("Cannot resolve folderId for {fileName}", info.Name);
             return null;
           }
           model.FolderId = folderId;
@@ -256,7 +256,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
 
     private async Task<DocumentVersion> Finalize(string url)
     {
-      _logger.LogInformation("Calling finalize: {p1}", url);
+      _logger.LogInformation("Calling finalize: {url}", url);
       var client = await _apiClient.PostClient(false);
       if (client == null)
       {
@@ -301,7 +301,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
     public async Task<List<SimpleDocModel>?> CheckFileExistence(List<DocExistModel> models)
     {
       string path = "/api/extensions/checkfileexistense";
-      path = CheckPath(path);
+      path = AddCdePath(path);
 
       var client = await _apiClient.PostClient(true);
       var response = await _retryPolicy.ExecuteAsync(async () =>
@@ -400,7 +400,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
       _logger.LogInformation("Haetaan tietoja kansioista: {folders}", folders);
 
       string path = $"/api/extensions/folderdocumentsinfo/{projectId}/";
-      path = CheckPath(path);
+      path = AddCdePath(path);
 
       var client = await _apiClient.PostClient(true);
       try
@@ -427,7 +427,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
     public async Task<bool> CanCreateFolder(string projectId, string folderId, string name)
     {
       string path = "/api/extensions/cancreatefolder/";
-      path = CheckPath(path);
+      path = AddCdePath(path);
 
       var client = await _apiClient.PostClient(true);
 
@@ -455,7 +455,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
     public async Task<FolderModel?> CreateOrGetFolder(string projectId, string folderId, string name)
     {
       string path = "/api/extensions/trycreatefolder/";
-      path = CheckPath(path);
+      path = AddCdePath(path);
 
       var client = await _apiClient.PostClient(true);
       try
@@ -485,7 +485,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
       }
     }
 
-    private string CheckPath(string path)
+    private string AddCdePath(string path)
     {
       var configPath = _configuration["AppSettings:CdePath"];
       if (configPath != null && configPath.Length > 0)

@@ -24,13 +24,13 @@ namespace GALDALIA.BEM.FileTransfer.Services
             ILogger<ChangesTracker> logger,
             IEmbeddedDb embeddedDb,
             MessageHubs hubs,
-            ICDEApiClient cDEApiClient,
+            ICDEApiClient cdeApiClient,
             ILocalFolderStructureCreator localFolderStructureCreator)
         {
             _logger = logger;
             _embeddedDb = embeddedDb;
             _hubs = hubs;
-            _cdeApiClient = cDEApiClient;
+            _cdeApiClient = cdeApiClient;
             _localFolderStructureCreator = localFolderStructureCreator;
             _folderCreationResults = new Dictionary<string, bool>();
         }
@@ -147,7 +147,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
         {
             var canCreateFolder = false;
 
-            var localParentFolder = TryGetParentFolderId(folder);
+            var localParentFolder = TryGetParentFolder(folder);
 
             if (localParentFolder == null)
             {
@@ -224,7 +224,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
             }
             else if (send & canCreateFolder)
             {
-                var localParentFolder = TryGetParentFolderId(folder);
+                var localParentFolder = TryGetParentFolder(folder);
                 if (localParentFolder != null)
                 {
                     var dInfo = new DirectoryInfo(folder);
@@ -408,7 +408,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
             }
         }
 
-        private LocalFolder TryGetParentFolderId(string path)
+        private LocalFolder TryGetParentFolder(string path)
         {
             var info = new DirectoryInfo(path);
             if (info.Parent == null)

@@ -19,9 +19,9 @@ namespace GALDALIA.BEM.FileTransfer.Services
 		private readonly ILogger<DocumentDownloader> _logger;
 		private readonly MessageHubs _hubs;
 
-		public DocumentDownloader(ICDEApiClient cDEApiClient, IEmbeddedDb embeddedDb, ILogger<DocumentDownloader> logger, MessageHubs hubs)
+		public DocumentDownloader(ICDEApiClient cdeApiClient, IEmbeddedDb embeddedDb, ILogger<DocumentDownloader> logger, MessageHubs hubs)
 		{
-			_cdeApiClient = cDEApiClient;
+			_cdeApiClient = cdeApiClient;
 			_embeddedDb = embeddedDb;
 			_logger = logger;
 			_hubs = hubs;

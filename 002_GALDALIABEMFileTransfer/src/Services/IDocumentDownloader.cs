@@ -7,5 +7,5 @@ namespace GALDALIA.BEM.FileTransfer.Services;
 
 public interface IDocumentDownloader
 {
-    Task DownloadDocumentsAsync(List<string> folderId);
+    Task DownloadDocumentsAsync(List<string> folderIds);
 }

@@ -33,25 +33,25 @@ public class LocalFolderStructureCreator : ILocalFolderStructureCreator
         // Path.Combine joins with the platform's separator: rootFolder C:\Docs with projectName
         // Site gives C:\Docs\Site on Windows.
         string rootPath = Path.Combine(rootFolder, projectName);
-        var docManModule = folders.Where(x => x.IsDocManModule);
+        var docManModules = folders.Where(x => x.IsDocManModule);
         // A project with no module folder fails here, before any directory or record is written.
-        if(!docManModule.Any())
+        if(!docManModules.Any())
         {
             throw new Exception("Projektilla ei ole dokumentinhallintaa.");
         }
 
         if (!Directory.Exists(rootPath))
         {
-            _logger.LogInformation("luodaan kansio {p1}", rootPath);
+            _logger.LogInformation("luodaan kansio {path}", rootPath);
             Directory.CreateDirectory(rootPath);
         }
 
-        foreach (var projectRootFolder in docManModule)
+        foreach (var projectRootFolder in docManModules)
         {
             string path = Path.Combine(rootPath, projectRootFolder.Name);
             EnsureWithinParent(rootPath, path);
             var container = CreateDirectory(projectRootFolder, path, projectId);
-            _logger.LogInformation("luodaan kansio {p1}", path);
+            _logger.LogInformation("luodaan kansio {path}", path);
             // A module's top-level folders have no ParentId and share its DocManModuleId, and they
             // get the module folder's local ID as their parent.
             var rootFolders = folders.Where(e => e.ParentId == null && !e.IsDocManModule && e.DocManModuleId.Equals(projectRootFolder.DocManModuleId));
@@ -90,7 +90,7 @@ public class LocalFolderStructureCreator : ILocalFolderStructureCreator
 
     public LocalFolder CreateDirectory(FolderModel folder, string path, string projectId, Guid? parentId = null)
     {
-        _logger.LogInformation("luodaan kansio {p1}", path);
+        _logger.LogInformation("luodaan kansio {path}", path);
 
         if (!Directory.Exists(path))
         {
