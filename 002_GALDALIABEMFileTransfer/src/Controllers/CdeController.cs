@@ -40,8 +40,7 @@ namespace GALDALIA.BEM.FileTransfer.Controllers
             }
             string path = "/api/extensions/userinfo";
 
-            var userInfoResponse = await GetResponseAsync(path);
-            var result = userInfoResponse;
+            var result = await GetResponseAsync(path);
 
             try
             {
@@ -97,8 +96,7 @@ namespace GALDALIA.BEM.FileTransfer.Controllers
                 return Ok(projects);
             }
 
-            IEnumerable<ProjectModel>? projectlist = new List<ProjectModel>();
-            return BadRequest(projectlist);
+            return BadRequest(new List<ProjectModel>());
         }
 
         [HttpGet("createstructure/{projectid}")]
@@ -129,8 +127,7 @@ namespace GALDALIA.BEM.FileTransfer.Controllers
                 var projectAndFolders = await apiResult.Content.ReadFromJsonAsync<ProjectFolderModel>();
                 if (projectAndFolders != null)
                 {
-                    var createStructureResult = await TryCreateFolderStructure(rootFolder, projectAndFolders);
-                    return createStructureResult;
+                    return await TryCreateFolderStructure(rootFolder, projectAndFolders);
                 }
             }
 

@@ -38,5 +38,5 @@ public class LocalFolder : IEntity
     /// <summary>
     /// Only folders without a parent, the top level, report as expanded.
     /// </summary>
-    public bool Expanded => ParentId == null ? true : false;
+    public bool Expanded => ParentId == null;
 }

@@ -90,7 +90,7 @@ public class ApiClient : IApiClient
         string? token = await FindToken();
         // A true result may involve a token refresh on the way, because FindToken renews tokens
         // that are close to expiry.
-        return token == null ? false : true;
+        return token != null;
     }
 
     public async Task<HttpClient> PostClient(bool useBaseAddress)

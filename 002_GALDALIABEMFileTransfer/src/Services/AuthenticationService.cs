@@ -123,7 +123,7 @@ public class AuthenticationService : IAuthenticationService
             ClientId = clientId,
             ClientSecret = clientSecret,
             RefreshToken = refreshToken
-        }); ;
+        });
 
         // A failed refresh keeps the stored record, so its refresh token can be tried again.
         if (result != null && !result.IsError)

@@ -196,12 +196,12 @@ namespace GALDALIA.BEM.FileTransfer.Services
                 {
                     FileInfo info = new FileInfo(file);
                     docCount++;
-                    var relativePath = info.DirectoryName;
+                    var directoryName = info.DirectoryName;
                     var relativeDocPath = "";
-                    if (relativePath != null)
+                    if (directoryName != null)
                     {
-                        relativeDocPath = relativePath.Remove(0, settings.RootPath.Length + 1);
-                        relativePath = project.Name; relativeDocPath = relativeDocPath.Remove(0, relativePath.Length + 1);
+                        relativeDocPath = directoryName.Remove(0, settings.RootPath.Length + 1);
+                        relativeDocPath = relativeDocPath.Remove(0, project.Name.Length + 1);
                     }
 
                     var message = "Kansiota ei ole serverillä, se on poistettu tai käyttäjällä ei ole oikeuksia luoda kansiota, dokumenttia ei siirretä.";
@@ -267,13 +267,12 @@ namespace GALDALIA.BEM.FileTransfer.Services
                 var localDoc = _embeddedDb.Read<LocalDoc>().Where(_ => _.FullPath == file).FirstOrDefault();
                 localDocs.Add(localDoc);
 
-                var relativePath = info.DirectoryName;
+                var directoryName = info.DirectoryName;
                 var relativeDocPath = "";
-                if (relativePath != null)
+                if (directoryName != null)
                 {
-                    relativeDocPath = relativePath.Remove(0, settings.RootPath.Length + 1);
-                    relativePath = project.Name;
-                    relativeDocPath = relativeDocPath.Remove(0, relativePath.Length + 1);
+                    relativeDocPath = directoryName.Remove(0, settings.RootPath.Length + 1);
+                    relativeDocPath = relativeDocPath.Remove(0, project.Name.Length + 1);
                 }
 
                 var state = 0;

@@ -198,9 +198,8 @@ namespace GALDALIA.BEM.FileTransfer.Services
 			string rootPath,
 			long filesize)
         {
-            var relativeDocPath = "";
-            relativeDocPath = path.Remove(0, rootPath.Length + 1);			
-			path = projectName; relativeDocPath = relativeDocPath.Remove(0, path.Length + 1);
+            var relativeDocPath = path.Remove(0, rootPath.Length + 1);
+			relativeDocPath = relativeDocPath.Remove(0, projectName.Length + 1);
 
             await _hubs.SendDownloadDocInformation(new DocumentTransferUIItem
             {
