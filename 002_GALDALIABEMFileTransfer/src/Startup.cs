@@ -138,7 +138,7 @@ public class Startup
     private async Task OnUpdateAvailable(UpdateInfo updateInfo)
     {
         string updateMessage = $"BEM Tiedostonsiirto {updateInfo.Version} on saatavilla, päivityksen ladattua sovellus päivittyy ja käynnistyy uudelleen.";
-        MessageBoxResult result = await Electron.Dialog.ShowMessageBoxAsync(new MessageBoxOptions(updateMessage)
+        await Electron.Dialog.ShowMessageBoxAsync(new MessageBoxOptions(updateMessage)
         {
             Title = "Päivitys",
             Type = MessageBoxType.info,
