@@ -47,10 +47,10 @@ public class AuthenticationService : IAuthenticationService
         string credentials = clientId + ":" + clientSecret;
         // The credentials form an HTTP Basic header: base64 of "id:secret" encoded as ASCII.
         string base64Credentials = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(credentials));
-        string token = _configuration["AppSettings:IdentityserverToken"];
+        string tokenPath = _configuration["AppSettings:IdentityserverToken"];
         // The request holds the token endpoint path, which resolves against the Identityserver
         // base address set on the client below.
-        HttpRequestMessage httpRequestMessage = new(HttpMethod.Post, token);
+        HttpRequestMessage httpRequestMessage = new(HttpMethod.Post, tokenPath);
 
         httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Basic", base64Credentials);
         httpRequestMessage.Content = content;
@@ -110,10 +110,10 @@ public class AuthenticationService : IAuthenticationService
         FindSecrets(out string clientSecret, out string clientId);
 
         string host = _configuration["AppSettings:Identityserver"];
-        string token = _configuration["AppSettings:IdentityserverToken"];
+        string tokenPath = _configuration["AppSettings:IdentityserverToken"];
         // Unlike Callback, the full address is formed by joining host and token path as strings,
         // so the configured values must meet without a missing or doubled slash.
-        var url = host + token;
+        var url = host + tokenPath;
 
         using var httpClient = _httpClientFactory.CreateClient();
 
