@@ -204,11 +204,7 @@ namespace GALDALIA.BEM.FileTransfer.Services
 
       _logger.LogInformation("Post fileuploadinit");
       string path = "/api/extensions/fileuploadinit";
-      var configPath = _configuration["AppSettings:CdePath"];
-      if (configPath != null && configPath.Length > 0)
-      {
-        path = configPath + path;
-      }
+      path = AddCdePath(path);
       var response = await _retryPolicy.ExecuteAsync(async () =>
       {
         var responseMessage = await client.PostAsJsonAsync(path, models);
